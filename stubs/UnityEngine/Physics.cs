@@ -1,0 +1,271 @@
+// Stand-in for the Unity engine's physics, kept plain: every collider is a box in world space; rays
+// and sphere casts test those boxes; each physics step moves non-kinematic bodies by their velocity
+// (no gravity, no collision response) and sends OnTriggerEnter when a trigger starts to overlap.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16,
+        FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126,
+    }
+
+    public enum ForceMode { Force, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+
+    public struct RaycastHit
+    {
+        public Collider collider { get; internal set; }
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public float distance { get; internal set; }
+        public Transform transform => collider ? collider.transform : null;
+        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
+    }
+
+    public class Collision
+    {
+        public Collider collider { get; internal set; }
+        public GameObject gameObject => collider ? collider.gameObject : null;
+    }
+
+    public sealed class Rigidbody : Component
+    {
+        public Vector3 velocity;
+        public Vector3 angularVelocity;
+        public bool isKinematic;
+        public bool useGravity = true;
+        public float mass = 1f;
+        public float drag;
+        public RigidbodyConstraints constraints;
+
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            velocity += mode == ForceMode.VelocityChange ? force
+                : mode == ForceMode.Impulse ? force / mass
+                : mode == ForceMode.Acceleration ? force * Time.fixedDeltaTime
+                : force * Time.fixedDeltaTime / mass;
+        }
+
+        public void MovePosition(Vector3 p) => transform.position = p;
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled = true;
+        public bool isTrigger;
+
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+
+        protected virtual Vector3 LocalCenter => Vector3.zero;
+        protected virtual Vector3 LocalSize => Vector3.one;
+
+        /// <summary>The box around the collider's local box, in world space.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                Vector3 c = LocalCenter, h = LocalSize * 0.5f;
+                var b = new Bounds(transform.TransformPoint(c), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(transform.TransformPoint(c + new Vector3((i & 1) == 0 ? -h.x : h.x,
+                        (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z)));
+                return b;
+            }
+        }
+    }
+
+    public sealed class BoxCollider : Collider
+    {
+        public Vector3 center;
+        public Vector3 size = Vector3.one;
+
+        protected override Vector3 LocalCenter => center;
+        protected override Vector3 LocalSize => size;
+    }
+
+    public sealed class CapsuleCollider : Collider
+    {
+        public Vector3 center;
+        public float radius = 0.5f;
+        public float height = 2f;
+        public int direction = 1;
+
+        protected override Vector3 LocalCenter => center;
+        protected override Vector3 LocalSize
+        {
+            get
+            {
+                var s = new Vector3(radius * 2f, radius * 2f, radius * 2f);
+                s[direction] = Mathf.Max(height, radius * 2f);
+                return s;
+            }
+        }
+    }
+
+    public sealed class SphereCollider : Collider
+    {
+        public Vector3 center;
+        public float radius = 0.5f;
+
+        protected override Vector3 LocalCenter => center;
+        protected override Vector3 LocalSize => Vector3.one * radius * 2f;
+    }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = ~4;
+        private static readonly HashSet<(int, int)> ignored = new HashSet<(int, int)>();
+        private static readonly HashSet<(int, int)> touching = new HashSet<(int, int)>();
+
+        private static (int, int) Pair(Collider a, Collider b) =>
+            a.id < b.id ? (a.id, b.id) : (b.id, a.id);
+
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
+        {
+            if (ignore) ignored.Add(Pair(a, b));
+            else ignored.Remove(Pair(a, b));
+        }
+
+        public static bool GetIgnoreCollision(Collider a, Collider b) => ignored.Contains(Pair(a, b));
+
+        public static void SyncTransforms() { }
+
+        private static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) =>
+            Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0
+                && (!c.isTrigger || q == QueryTriggerInteraction.Collide));
+
+        // Slab test of a ray against a box; the entry distance, or 0 from inside.
+        private static bool Hit(Bounds b, Vector3 o, Vector3 d, float max, out float dist, out Vector3 normal)
+        {
+            float tmin = 0f, tmax = max;
+            normal = -d;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-9f)
+                {
+                    if (o[i] < b.min[i] || o[i] > b.max[i]) { dist = 0f; return false; }
+                    continue;
+                }
+                float t1 = (b.min[i] - o[i]) / d[i], t2 = (b.max[i] - o[i]) / d[i];
+                float sign = -1f;
+                if (t1 > t2) { float s = t1; t1 = t2; t2 = s; sign = 1f; }
+                if (t1 > tmin)
+                {
+                    tmin = t1;
+                    normal = Vector3.zero;
+                    Vector3 n = Vector3.zero;
+                    n[i] = sign;
+                    normal = n;
+                }
+                tmax = Math.Min(tmax, t2);
+                if (tmin > tmax) { dist = 0f; return false; }
+            }
+            dist = tmin;
+            return true;
+        }
+
+        private static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float max, int mask,
+            QueryTriggerInteraction q)
+        {
+            Vector3 d = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (Collider c in Colliders(mask, q))
+            {
+                Bounds b = c.bounds;
+                b.extents += Vector3.one * radius;
+                if (Hit(b, origin, d, max, out float dist, out Vector3 n))
+                    hits.Add(new RaycastHit { collider = c, distance = dist, point = origin + d * dist - n * radius, normal = n });
+            }
+            return hits.OrderBy(h => h.distance).ToList();
+        }
+
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Cast(origin, 0f, direction, maxDistance, layerMask, q).ToArray();
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(origin, direction, out _, maxDistance, layerMask, q);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            SphereCast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, q);
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(start, end - start, (end - start).magnitude, layerMask, q);
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            List<RaycastHit> hits = Cast(origin, radius, direction, maxDistance, layerMask, q);
+            hitInfo = hits.FirstOrDefault();
+            return hits.Count > 0;
+        }
+
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Cast(origin, radius, direction, maxDistance, layerMask, q).ToArray();
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var probe = new Bounds(position, Vector3.one * radius * 2f);
+            return Colliders(layerMask, q).Where(c => c.bounds.Intersects(probe)).ToArray();
+        }
+
+        /// <summary>One physics step: bodies move by their velocity, then new trigger overlaps are sent.</summary>
+        internal static void Step(float dt)
+        {
+            foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>())
+                if (!rb.isKinematic) rb.transform.position += rb.velocity * dt;
+
+            Collider[] all = Object.FindObjectsOfType<Collider>().Where(c => c.enabled).ToArray();
+            var now = new HashSet<(int, int)>();
+            var enter = new List<(Collider, Collider)>();
+            for (int i = 0; i < all.Length; i++)
+            {
+                for (int j = i + 1; j < all.Length; j++)
+                {
+                    Collider a = all[i], b = all[j];
+                    if (!a.isTrigger && !b.isTrigger) continue;
+                    if (a.transform.root == b.transform.root && a.attachedRigidbody == b.attachedRigidbody) continue;
+                    if (ignored.Contains(Pair(a, b)) || !a.bounds.Intersects(b.bounds)) continue;
+                    now.Add(Pair(a, b));
+                    if (!touching.Contains(Pair(a, b))) enter.Add((a, b));
+                }
+            }
+            touching.Clear();
+            touching.UnionWith(now);
+            foreach (var (a, b) in enter)
+            {
+                SendTrigger(a, b);
+                SendTrigger(b, a);
+            }
+        }
+
+        private static void SendTrigger(Collider self, Collider other)
+        {
+            if (!self || !other) return;
+            // The message goes to the collider's object and, through its body, to the body's object.
+            var receivers = new List<GameObject> { self.gameObject };
+            Rigidbody body = self.attachedRigidbody;
+            if (body && body.gameObject != self.gameObject) receivers.Add(body.gameObject);
+            foreach (GameObject go in receivers)
+                foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
+                    if (mb.isActiveAndEnabled) Host.Send(mb, "OnTriggerEnter", other);
+        }
+    }
+}
