@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using BepInEx;
 using Example;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -23,6 +26,10 @@ namespace EnemyTransform.Tests
         public static string Root { get; } = Path.Combine(Path.GetTempPath(), "ultratrix-tests-" + Environment.ProcessId);
         public static string Config => Path.Combine(Root, "BepInEx", "config");
         public static string Log => output.ToString();
+        public static int Mark => output.Length;
+
+        /// <summary>The unlocked types as the plugin loaded them.</summary>
+        public static List<EnemyType> UnlockedAtLoad { get; private set; }
 
         /// <summary>Loads the plugin the first time, then builds the level anew.</summary>
         public static void Start()
@@ -36,9 +43,35 @@ namespace EnemyTransform.Tests
                 File.WriteAllLines(Path.Combine(Config, "Ultratrix.unlocks.txt"), new[] { "Stray", "", "NotAnEnemy" });
                 File.WriteAllText(Path.Combine(Config, Plugin.Guid + ".cfg"), "[Debug]\nEnabled = true\n");
                 Driver.Load();
+                UnlockedAtLoad = Unlocks.All.ToList();
             }
+            // Nothing of an earlier test carries over: no form, no cooldown, no cards, the defaults.
+            Transformation.Instance.End("TEST");
+            Traverse.Create(Transformation.Instance).Property("CooldownLeft").SetValue(0f);
+            Unlocks.Reset();
+            Traverse.Create(WristDevice.Instance).Property("Selected").SetValue(null);
+            Plugin.DropChance.Value = 0.1f;
+            Plugin.Cooldown.Value = 10f;
+            FormCamera.ThirdPerson = false;
             Level.Build();
             Host.Frame();
+        }
+
+        /// <summary>Runs input lines as the start command does; returns what they printed.</summary>
+        public static string Run(params string[] lines)
+        {
+            var writer = new StringWriter();
+            foreach (string line in lines) Driver.Run(line, writer);
+            return writer.ToString();
+        }
+
+        /// <summary>Unlocks and selects the type, takes the device out and fires.</summary>
+        public static string Become(EnemyType type)
+        {
+            Unlocks.Unlock(type);
+            WristDevice.Instance.Select(type);
+            Run("key Digit7", "act Fire1", "wait 0.1");
+            return Transformation.Instance.Active ? null : "not transformed";
         }
 
         public static string LogSince(int mark) => output.ToString(mark, output.Length - mark);

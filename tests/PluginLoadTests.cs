@@ -37,8 +37,7 @@ namespace EnemyTransform.Tests
             foreach (string key in new[] { "DropChance", "Cooldown", "TurnBackKey", "CameraViewKey", "ThirdPersonByDefault",
                          "WristDeviceSlotKey", "Distance", "Enabled = true" })
                 Assert.Contains(key, cfg);
-            Assert.True(Unlocks.Has(EnemyType.Stray));
-            Assert.Equal(1, Unlocks.Count);
+            Assert.Equal(new[] { EnemyType.Stray }, Game.UnlockedAtLoad);
 
             List<MethodBase> targets = Targets().ToList();
             Assert.NotEmpty(targets);

@@ -436,10 +436,22 @@ public class MinosPrime : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CustomPhysics()
     {
-        if (!rb || rb.isKinematic) return;
+        if (!rb) return;
+        bool grounded = gce && gce.onGround;
+        // Standing idle it is kinematic; off the ground or acting, it moves under its own gravity.
+        if (rb.isKinematic)
+        {
+            if (grounded || inAction) return;
+            rb.isKinematic = false;
+        }
         if (jumping && rb.velocity.y <= 0f) jumping = false;
-        if (gce && gce.onGround && !jumping) rb.velocity = new Vector3(rb.velocity.x * 0.8f, Mathf.Max(0f, rb.velocity.y), rb.velocity.z * 0.8f);
-        else rb.velocity += Vector3.down * 40f * Time.fixedDeltaTime;
+        if (!grounded || jumping) rb.velocity += Vector3.down * 40f * Time.fixedDeltaTime;
+        else if (inAction) rb.velocity = new Vector3(rb.velocity.x * 0.8f, Mathf.Max(0f, rb.velocity.y), rb.velocity.z * 0.8f);
+        else
+        {
+            rb.velocity = Vector3.zero;
+            rb.isKinematic = true;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

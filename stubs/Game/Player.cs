@@ -72,24 +72,27 @@ public class NewMovement : MonoSingleton<NewMovement>
     {
         if (!activated || dead || !InputManager.Instance) return;
         PlayerInput input = InputManager.Instance.InputSource;
-        Vector2 move = input.Move.ReadValue<Vector2>();
-        Transform cam = CameraController.Instance ? CameraController.Instance.transform : transform;
-        Quaternion yaw = Quaternion.Euler(0f, cam.eulerAngles.y, 0f);
-        Vector3 v = rb.velocity;
-        Vector3 flat = new Vector3(v.x, 0f, v.z);
-        // Held input sets the walk; on the ground with none, V1 comes to a stop.
-        if (move.sqrMagnitude > 0f) flat = yaw * new Vector3(move.x, 0f, move.y) * walkSpeed;
-        else if (gc && gc.onGround && !jumping) flat = Vector3.MoveTowards(flat, Vector3.zero, 100f * Time.deltaTime);
-        rb.velocity = new Vector3(flat.x, v.y, flat.z);
         if (input.Jump.WasPerformedThisFrame && gc && gc.onGround) Jump();
         if (input.Dodge.WasPerformedThisFrame) Dodge();
         if (input.Slide.WasPerformedThisFrame && gc && gc.onGround) StartSlide();
     }
 
-    // V1 falls under its own gravity and stands on the environment below its feet.
+    // V1 walks along the camera's yaw, falls under its own gravity and stands on the environment
+    // below its feet.
     private void FixedUpdate()
     {
         if (rb.isKinematic || !playerCollider) return;
+        if (activated && !dead && InputManager.Instance)
+        {
+            Vector2 move = InputManager.Instance.InputSource.Move.ReadValue<Vector2>();
+            Transform cam = CameraController.Instance ? CameraController.Instance.transform : transform;
+            Quaternion yaw = Quaternion.Euler(0f, cam.eulerAngles.y, 0f);
+            Vector3 flat = new Vector3(rb.velocity.x, 0f, rb.velocity.z);
+            // Held input sets the walk; on the ground with none, V1 comes to a stop.
+            if (move.sqrMagnitude > 0f) flat = yaw * new Vector3(move.x, 0f, move.y) * walkSpeed;
+            else if (gc && gc.onGround && !jumping) flat = Vector3.MoveTowards(flat, Vector3.zero, 100f * Time.fixedDeltaTime);
+            rb.velocity = new Vector3(flat.x, rb.velocity.y, flat.z);
+        }
         float feet = playerCollider.bounds.min.y;
         float fall = Mathf.Max(0f, -rb.velocity.y * Time.fixedDeltaTime);
         Vector3 from = new Vector3(transform.position.x, feet + 0.1f, transform.position.z);
