@@ -141,7 +141,7 @@ namespace UnityEngine
 
         private static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) =>
             Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0
-                && (!c.isTrigger || q == QueryTriggerInteraction.Collide));
+                && (!c.isTrigger || q != QueryTriggerInteraction.Ignore));
 
         // Slab test of a ray against a box; the entry distance, or 0 from inside.
         private static bool Hit(Bounds b, Vector3 o, Vector3 d, float max, out float dist, out Vector3 normal)
