@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EnemyTransform.Tests
 {
-    public class CardTests
+    public class CardTests : GameTest
     {
         private static string UnlocksFile => Path.Combine(Game.Config, "Ultratrix.unlocks.txt");
         private static int Cards => Object.FindObjectsOfType<EnemyCard>().Length;

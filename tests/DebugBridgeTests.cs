@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EnemyTransform.Tests
 {
-    public class DebugBridgeTests
+    public class DebugBridgeTests : GameTest
     {
         [Fact]
         public void CommandFileIsRunLineByLineAndConsumed()

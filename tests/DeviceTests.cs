@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EnemyTransform.Tests
 {
-    public class DeviceTests
+    public class DeviceTests : GameTest
     {
         private static GameObject Held => GunControl.Instance.currentWeapon;
         private static EnemyType? Selected => WristDevice.Instance.Selected;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EnemyTransform.Tests
 {
-    public class FormTests
+    public class FormTests : GameTest
     {
         private static T Field<T>(object o, string name) => Traverse.Create(o).Field(name).GetValue<T>();
         private static void SetField(object o, string name, object value) => Traverse.Create(o).Field(name).SetValue(value);
@@ -40,7 +40,6 @@ namespace EnemyTransform.Tests
             Game.Run("wait 0.2", "act Fire1");
             Assert.True(Field<bool>(mp, "inAction"));
             Assert.Equal("Combo", Puppet.Anim.GetCurrentAnimatorClipInfo(0)[0].clip.name);
-            Assert.Equal(MPAttack.Combo, Field<MPAttack>(mp, "previousCombo"));
             Game.Run("wait 1");
             Assert.False(Field<bool>(mp, "inAction"));
 

@@ -18,6 +18,12 @@ namespace EnemyTransform.Tests
     /// loads it (with the debug bridge on and an unlocks file already there), and a fresh level
     /// for each test. Everything printed is kept, so a test can read the log.
     /// </summary>
+    /// <summary>A test of the game: no message may have thrown while it ran.</summary>
+    public abstract class GameTest : IDisposable
+    {
+        public void Dispose() => Assert.Empty(Host.Errors);
+    }
+
     internal static class Game
     {
         private static readonly StringBuilder output = new StringBuilder();
@@ -54,6 +60,7 @@ namespace EnemyTransform.Tests
             Plugin.Cooldown.Value = 10f;
             FormCamera.ThirdPerson = false;
             Level.Build();
+            Host.Errors.Clear();
             Host.Frame();
         }
 

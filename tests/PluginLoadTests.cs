@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EnemyTransform.Tests
 {
-    public class PluginLoadTests
+    public class PluginLoadTests : GameTest
     {
         // Every method that a [HarmonyPatch] class of the plugin names.
         private static IEnumerable<MethodBase> Targets()

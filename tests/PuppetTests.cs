@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EnemyTransform.Tests
 {
-    public class PuppetTests
+    public class PuppetTests : GameTest
     {
         private static Puppet Puppet => Object.FindObjectOfType<Puppet>();
         private static NewMovement V1 => NewMovement.Instance;

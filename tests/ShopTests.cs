@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EnemyTransform.Tests
 {
-    public class ShopTests
+    public class ShopTests : GameTest
     {
         private static ShopZone Shop => Object.FindObjectOfType<ShopZone>();
         private static Transform Page => Shop.GetComponentsInChildren<TerminalPage>(true).Single().transform;

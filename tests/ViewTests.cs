@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EnemyTransform.Tests
 {
-    public class ViewTests
+    public class ViewTests : GameTest
     {
         private static FormCamera View => CameraController.Instance.cam.GetComponent<FormCamera>();
         private static Transform Cam => CameraController.Instance.cam.transform;

@@ -68,7 +68,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public class ManualLogSource
     {
@@ -82,7 +82,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -104,8 +103,6 @@ namespace BepInEx.Configuration
             this.file = file;
             this.value = value;
         }
-
-        public T DefaultValue { get; internal set; }
 
         public T Value
         {
@@ -153,7 +150,7 @@ namespace BepInEx.Configuration
             T value = defaultValue;
             bool found = read.TryGetValue((section, key), out string text) && TryRead(text, out value);
             var entry = new ConfigEntry<T>(this, found ? value : defaultValue)
-                { Section = section, Key = key, Description = description, DefaultValue = defaultValue };
+                { Section = section, Key = key, Description = description };
             entries.Add(entry);
             if (!found) Save();
             return entry;

@@ -9,26 +9,19 @@ using UnityEngine.AI;
 
 public enum EnemyType
 {
-    Filth, Stray, Schism, Soldier, MaliciousFace, Cerberus, HideousMass, Virtue, Stalker, Sisyphus, Ferryman,
-    Swordsmachine, Drone, Streetcleaner, V2, Mindflayer, V2Second, Turret, Gabriel, GabrielSecond, MinosPrime,
-    SisyphusPrime, FleshPrison, FleshPanopticon, CancerousRodent, VeryCancerousRodent, BigJohnator,
-    MirrorReaper, Mandalore, Centaur, Guttertank,
+    Filth, Stray, MaliciousFace, HideousMass, V2Second, GabrielSecond, MinosPrime, SisyphusPrime, FleshPrison,
+    FleshPanopticon, CancerousRodent, VeryCancerousRodent, BigJohnator, MirrorReaper, Mandalore, Centaur, Guttertank,
 }
 
-public enum MPAttack { Jab, Kick, Riderkick, Uppercut, Combo, Boxing, ProjectilePunch, DropAttack }
+public enum MPAttack { Combo, Boxing, ProjectilePunch }
 
 public class EnemyTarget
 {
-    public readonly Transform targetTransform;
-    public readonly EnemyIdentifier enemyIdentifier;
+    private readonly Transform targetTransform;
 
     public EnemyTarget(Transform t) { targetTransform = t; }
 
-    public EnemyTarget(EnemyIdentifier eid)
-    {
-        enemyIdentifier = eid;
-        targetTransform = eid.transform;
-    }
+    public EnemyTarget(EnemyIdentifier eid) { targetTransform = eid.transform; }
 
     public Vector3 position => targetTransform ? targetTransform.position : Vector3.zero;
 }
@@ -76,8 +69,6 @@ public class EnemyIdentifier : MonoBehaviour
     {
         if (dead) return;
         health -= multiplier;
-        Rigidbody rb = GetComponent<Rigidbody>();
-        if (rb && !rb.isKinematic) rb.velocity += force / Mathf.Max(1f, rb.mass * 1000f);
         if (health <= 0f) ProcessDeath(fromExplosion);
     }
 

@@ -150,9 +150,8 @@ public class CameraController : MonoSingleton<CameraController>
     public Camera cam;
     [SerializeField] private Camera hudCamera;
     public float rotationY;
-    public float rotationX;
 
-    private void Update() => transform.localRotation = Quaternion.Euler(rotationX, rotationY, 0f);
+    private void Update() => transform.localRotation = Quaternion.Euler(0f, rotationY, 0f);
 }
 
 public class GunControl : MonoSingleton<GunControl>
@@ -237,7 +236,7 @@ public class FistControl : MonoSingleton<FistControl>
     }
 }
 
-public enum HookState { Ready, Throwing, Caught, Pulling }
+public enum HookState { Ready, Throwing }
 
 public class HookArm : MonoSingleton<HookArm>
 {
@@ -328,7 +327,7 @@ public class WeaponHUD : MonoSingleton<WeaponHUD>
     }
 }
 
-public enum WeaponVariant { BlueVariant, GreenVariant, RedVariant, GoldVariant }
+public enum WeaponVariant { BlueVariant, RedVariant = 2 }
 
 public class WeaponDescriptor : ScriptableObject
 {
@@ -359,20 +358,12 @@ public class Spin : MonoBehaviour
     private void Update() => transform.Rotate(spinDirection, speed * Time.deltaTime);
 }
 
-public enum LMD { Environment, Enemies, EnvironmentAndBigEnemies, EnemiesAndEnvironment, EnemiesAndPlayer }
+public enum LMD { Environment, EnemiesAndEnvironment = 3 }
 
 public static class LayerMaskDefaults
 {
-    public static LayerMask Get(LMD mask)
-    {
-        switch (mask)
-        {
-            case LMD.Environment: return 1 << 8;
-            case LMD.Enemies: return (1 << 10) | (1 << 11);
-            case LMD.EnemiesAndEnvironment: return (1 << 8) | (1 << 10) | (1 << 11);
-            default: return 1 << 8;
-        }
-    }
+    // The environment is layer 8; the enemies' layers are 10 and 11.
+    public static LayerMask Get(LMD mask) => mask == LMD.EnemiesAndEnvironment ? (1 << 8) | (1 << 10) | (1 << 11) : 1 << 8;
 }
 
 public class ShopZone : MonoBehaviour

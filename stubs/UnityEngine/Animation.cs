@@ -9,8 +9,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public enum AnimatorCullingMode { AlwaysAnimate }
+    public enum AnimatorUpdateMode { Normal }
 
     public class AnimatorControllerParameter
     {
@@ -45,13 +45,11 @@ namespace UnityEngine
     public struct AnimatorClipInfo
     {
         public AnimationClip clip { get; internal set; }
-        public float weight { get; internal set; }
     }
 
     public struct AnimatorStateInfo
     {
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
     }
 
     public sealed class Animator : Behaviour
@@ -61,7 +59,6 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode;
         public AnimatorUpdateMode updateMode;
         public bool fireEvents = true;
-        public bool applyRootMotion;
         [NonSerialized] private Dictionary<string, object> values;
         [NonSerialized] private AnimationClip current;
         [NonSerialized] private float clipTime;
@@ -97,14 +94,11 @@ namespace UnityEngine
         public void SetInteger(string name, int v) => Set(name, v);
         public int GetInteger(string name) => Get<int>(name);
         public void SetTrigger(string name) => Set(name, true);
-        public void ResetTrigger(string name) => Set(name, false);
 
         private AnimationClip Clip(string name) => runtimeAnimatorController
             ? runtimeAnimatorController.animationClips.FirstOrDefault(c => c && c.name == name) : null;
 
-        public void Play(string stateName) => Play(stateName, -1, 0f);
-        public void Play(string stateName, int layer) => Play(stateName, layer, 0f);
-        public void Play(string stateName, int layer, float normalizedTime)
+        public void Play(string stateName)
         {
             AnimationClip clip = Clip(stateName);
             if (!clip)
@@ -113,19 +107,19 @@ namespace UnityEngine
                 return;
             }
             current = clip;
-            clipTime = normalizedTime * clip.length;
+            clipTime = 0f;
         }
 
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layer)
         {
             AnimationClip c = Current;
-            return c ? new[] { new AnimatorClipInfo { clip = c, weight = 1f } } : new AnimatorClipInfo[0];
+            return c ? new[] { new AnimatorClipInfo { clip = c } } : new AnimatorClipInfo[0];
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer)
         {
             AnimationClip c = Current;
-            return new AnimatorStateInfo { normalizedTime = c ? clipTime / Mathf.Max(1e-5f, c.length) : 0f, length = c ? c.length : 0f };
+            return new AnimatorStateInfo { normalizedTime = c ? clipTime / Mathf.Max(1e-5f, c.length) : 0f };
         }
 
         public bool IsInTransition(int layer) => false;
@@ -169,6 +163,5 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine($"[Info   : Unity Log] {message}");
         public static void LogWarning(object message) => Console.WriteLine($"[Warning: Unity Log] {message}");
-        public static void LogError(object message) => Console.WriteLine($"[Error  : Unity Log] {message}");
     }
 }

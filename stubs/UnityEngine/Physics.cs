@@ -10,52 +10,26 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16,
-        FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126,
-    }
-
-    public enum ForceMode { Force, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum RigidbodyConstraints { None = 0 }
 
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public class Collision
     {
         public Collider collider { get; internal set; }
-        public GameObject gameObject => collider ? collider.gameObject : null;
     }
 
     public sealed class Rigidbody : Component
     {
         public Vector3 velocity;
-        public Vector3 angularVelocity;
         public bool isKinematic;
         public bool useGravity = true;
-        public float mass = 1f;
-        public float drag;
         public RigidbodyConstraints constraints;
-
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            velocity += mode == ForceMode.VelocityChange ? force
-                : mode == ForceMode.Impulse ? force / mass
-                : mode == ForceMode.Acceleration ? force * Time.fixedDeltaTime
-                : force * Time.fixedDeltaTime / mass;
-        }
-
-        public void MovePosition(Vector3 p) => transform.position = p;
     }
 
     public class Collider : Component
@@ -144,10 +118,9 @@ namespace UnityEngine
                 && (!c.isTrigger || q != QueryTriggerInteraction.Ignore));
 
         // Slab test of a ray against a box; the entry distance, or 0 from inside.
-        private static bool Hit(Bounds b, Vector3 o, Vector3 d, float max, out float dist, out Vector3 normal)
+        private static bool Hit(Bounds b, Vector3 o, Vector3 d, float max, out float dist)
         {
             float tmin = 0f, tmax = max;
-            normal = -d;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(d[i]) < 1e-9f)
@@ -156,16 +129,8 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (b.min[i] - o[i]) / d[i], t2 = (b.max[i] - o[i]) / d[i];
-                float sign = -1f;
-                if (t1 > t2) { float s = t1; t1 = t2; t2 = s; sign = 1f; }
-                if (t1 > tmin)
-                {
-                    tmin = t1;
-                    normal = Vector3.zero;
-                    Vector3 n = Vector3.zero;
-                    n[i] = sign;
-                    normal = n;
-                }
+                if (t1 > t2) { float s = t1; t1 = t2; t2 = s; }
+                tmin = Math.Max(tmin, t1);
                 tmax = Math.Min(tmax, t2);
                 if (tmin > tmax) { dist = 0f; return false; }
             }
@@ -182,8 +147,8 @@ namespace UnityEngine
             {
                 Bounds b = c.bounds;
                 b.extents += Vector3.one * radius;
-                if (Hit(b, origin, d, max, out float dist, out Vector3 n))
-                    hits.Add(new RaycastHit { collider = c, distance = dist, point = origin + d * dist - n * radius, normal = n });
+                if (Hit(b, origin, d, max, out float dist))
+                    hits.Add(new RaycastHit { collider = c, distance = dist, point = origin + d * dist });
             }
             return hits.OrderBy(h => h.distance).ToList();
         }
@@ -218,13 +183,6 @@ namespace UnityEngine
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, radius, direction, maxDistance, layerMask, q).ToArray();
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            var probe = new Bounds(position, Vector3.one * radius * 2f);
-            return Colliders(layerMask, q).Where(c => c.bounds.Intersects(probe)).ToArray();
-        }
 
         /// <summary>One physics step: bodies move by their velocity, then new trigger overlaps are sent.</summary>
         internal static void Step(float dt)

@@ -10,11 +10,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum LightType { Point = 2 }
+    public enum TextAnchor { UpperLeft, LowerCenter = 7 }
 
     public class Renderer : Component
     {
@@ -82,7 +82,6 @@ namespace UnityEngine
         protected override Mesh BoundsMesh => sharedMesh;
 
         // The engine poses the mesh by its bones; this stand-in bakes the mesh as it is stored.
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale)
         {
             if (!sharedMesh) return;
@@ -98,8 +97,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Mesh : Object
@@ -193,7 +190,6 @@ namespace UnityEngine
         public Texture mainTexture { get => textures["_MainTex"]; set => textures["_MainTex"] = value; }
         public string[] GetTexturePropertyNames() => textures.Keys.ToArray();
         public void SetTexture(string name, Texture value) => textures[name] = value;
-        public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
     }
 
     public class Texture : Object
@@ -272,12 +268,9 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect textureRect { get; private set; }
-        public Rect rect => textureRect;
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, textureRect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, textureRect = rect };
     }
 
     public sealed class Light : Behaviour
@@ -312,13 +305,6 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
-        public int cullingMask = -1;
-        public float depth;
-        public RenderTexture targetTexture;
-
         public static Camera main => Object.FindObjectsOfType<Camera>()
             .FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
     }
@@ -387,10 +373,8 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         private float[] data = new float[0];
+        private int samples, channels, frequency;
 
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
@@ -406,7 +390,6 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        public AudioClip clip;
         public bool playOnAwake = true;
         public float spatialBlend;
         public float volume = 1f;
@@ -417,7 +400,6 @@ namespace UnityEngine
         public AudioClip LastPlayed { get; private set; }
 
         public void PlayOneShot(AudioClip c) => LastPlayed = c;
-        public void Play() => LastPlayed = clip;
     }
 }
 
@@ -428,6 +410,6 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
 }
