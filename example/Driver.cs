@@ -46,7 +46,10 @@ namespace Example
                     a.WasPerformedThisFrame = a.IsPressed = true;
                 }
             }
+            // The host's part of a scene load: when the game asked for another scene, the level is built anew.
+            string scene = SceneHelper.CurrentScene;
             Host.Frame();
+            if (SceneHelper.CurrentScene != scene) Level.Build();
         }
 
         public static void Wait(float seconds)

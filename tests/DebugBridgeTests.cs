@@ -31,6 +31,22 @@ namespace EnemyTransform.Tests
         }
 
         [Fact]
+        public void LevelLoadsTheLevelAnewAndTheFormIsLost()
+        {
+            Game.Start();
+            Game.Become(EnemyType.Filth);
+            GunControl before = GunControl.Instance;
+            int mark = Game.Mark;
+            Assert.EndsWith("> level Level 0-2\nloading Level 0-2\n", Driver.Command("level Level 0-2"));
+            Assert.Contains("Transformation ended: LOST FORM", Game.LogSince(mark));
+            Assert.False(Transformation.Instance.Active);
+            Assert.NotSame(before, GunControl.Instance);
+            Game.Run("key Digit7");
+            Assert.Equal("Wrist Device", GunControl.Instance.currentWeapon.name);
+            Assert.Same(GunControl.Instance.slots[6][0], GunControl.Instance.currentWeapon);
+        }
+
+        [Fact]
         public void WithTheSettingOffTheFileStaysUnread()
         {
             string root = Path.Combine(Game.Root, "off");

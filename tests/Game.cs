@@ -59,6 +59,7 @@ namespace EnemyTransform.Tests
             Plugin.DropChance.Value = 0.1f;
             Plugin.Cooldown.Value = 10f;
             FormCamera.ThirdPerson = false;
+            SceneHelper.LoadScene("Level 0-1");
             Level.Build();
             Host.Errors.Clear();
             Host.Frame();
