@@ -75,11 +75,17 @@ namespace Example
                     Frame();
                     break;
                 case "hold":
+                    // W, A, S and D walk V1 as the game binds them: Move reads their direction while held.
+                    Key key = Parse<Key>(a[1]);
+                    Vector2? walk = key == Key.W ? new Vector2(0f, 1f) : key == Key.S ? new Vector2(0f, -1f)
+                        : key == Key.A ? new Vector2(-1f, 0f) : key == Key.D ? new Vector2(1f, 0f) : (Vector2?)null;
+                    if (walk.HasValue) Input.Move.Value = walk.Value;
                     for (int i = 0, n = Frames(F(a[2])); i < n; i++)
                     {
-                        Keyboard.current.Hold(Parse<Key>(a[1]));
+                        Keyboard.current.Hold(key);
                         Frame();
                     }
+                    if (walk.HasValue) Input.Move.Value = Vector2.zero;
                     break;
                 case "act":
                     Frame(a[1]);

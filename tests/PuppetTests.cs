@@ -105,6 +105,19 @@ namespace EnemyTransform.Tests
         }
 
         [Fact]
+        public void WalkingIntoTheWallForOverASecondLogsOneStuckLine()
+        {
+            Game.Start();
+            Game.Become(EnemyType.Filth);
+            int mark = Game.Mark;
+            Game.Run("hold W 2");
+            Assert.DoesNotContain("[stuck]", Game.LogSince(mark));
+            Game.Run("hold W 2");
+            Assert.InRange(V1.transform.position.z, 29f, 29.5f);
+            Assert.Single(Game.LogSince(mark).Split('\n'), l => l.Contains("[stuck] not moving while transformed"));
+        }
+
+        [Fact]
         public void AutoTargetPrefersAngleOverDistance()
         {
             Game.Start();

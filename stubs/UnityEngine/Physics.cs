@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine's physics, kept plain: every collider is a box in world space; rays
 // and sphere casts test those boxes; each physics step moves non-kinematic bodies by their velocity
-// (no gravity, no collision response) and sends OnTriggerEnter when a trigger starts to overlap.
+// (no gravity), stops a body's move along x or z that would bring its solid collider into a new
+// overlap with a solid collider that has no body (the level; vertical motion is not stopped), and
+// sends OnTriggerEnter when a trigger starts to overlap.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -187,10 +189,28 @@ namespace UnityEngine
         /// <summary>One physics step: bodies move by their velocity, then new trigger overlaps are sent.</summary>
         internal static void Step(float dt)
         {
-            foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>())
-                if (!rb.isKinematic) rb.transform.position += rb.velocity * dt;
-
             Collider[] all = Object.FindObjectsOfType<Collider>().Where(c => c.enabled).ToArray();
+            Collider[] level = all.Where(c => !c.isTrigger && !c.attachedRigidbody).ToArray();
+            foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>())
+            {
+                if (rb.isKinematic) continue;
+                Collider[] own = all.Where(c => !c.isTrigger && c.attachedRigidbody == rb).ToArray();
+                // Along x and along z, each on its own, a move into a new overlap with the level stops.
+                for (int axis = 0; axis < 3; axis += 2)
+                {
+                    var move = Vector3.zero;
+                    move[axis] = rb.velocity[axis] * dt;
+                    if (own.Any(c => Blocked(c.bounds, move, level)))
+                    {
+                        Vector3 v = rb.velocity;
+                        v[axis] = 0f;
+                        rb.velocity = v;
+                    }
+                    else rb.transform.position += move;
+                }
+                rb.transform.position += Vector3.up * rb.velocity.y * dt;
+            }
+
             var now = new HashSet<(int, int)>();
             var enter = new List<(Collider, Collider)>();
             for (int i = 0; i < all.Length; i++)
@@ -212,6 +232,13 @@ namespace UnityEngine
                 SendTrigger(a, b);
                 SendTrigger(b, a);
             }
+        }
+
+        private static bool Blocked(Bounds from, Vector3 move, Collider[] level)
+        {
+            Bounds to = from;
+            to.center += move;
+            return level.Any(c => to.Intersects(c.bounds) && !from.Intersects(c.bounds));
         }
 
         private static void SendTrigger(Collider self, Collider other)
