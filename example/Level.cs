@@ -20,11 +20,16 @@ namespace Example
 
         public static SpawnableObjectsDatabase Database => database ??= BuildDatabase();
 
+        // The game's loaded sounds that the plugin plays by name: silent, made once like the database.
+        private static AudioClip[] sounds;
+
         /// <summary>Loads the level anew: the old scene goes, the plugin's persistent object stays.</summary>
         public static void Build()
         {
             Host.ClearScene();
             _ = Database;
+            sounds ??= System.Array.ConvertAll(new[] { "QuickTwirl", "CSFX-2_Mechanics_45" },
+                name => AudioClip.Create(name, 4410, 1, 44100, false));
             Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f));
             Box("Wall", new Vector3(0f, 5f, 30.5f), new Vector3(200f, 10f, 1f));
 

@@ -27,7 +27,7 @@ namespace EnemyTransform.Tests
             Game.Run("scroll 1", "wait 0.5");
             Assert.Equal(EnemyType.Filth, Selected);
             Assert.Equal("Wrist Device", Held.name);
-            Assert.Equal("WristSelect", Held.GetComponent<AudioSource>().LastPlayed.name);
+            Assert.Equal("CSFX-2_Mechanics_45", Held.GetComponent<AudioSource>().LastPlayed.name);
             SpawnableObject filth = Prefabs.Spawnable(EnemyType.Filth);
             Image picture = WeaponHUD.Instance.GetComponent<Image>();
             Assert.Same(filth.gridIcon, picture.sprite);
