@@ -281,6 +281,9 @@ namespace Example
             box.size = new Vector3(1.5f, 2f, 2f);
             box.enabled = false;
             zm.swingCheck = swing.GetComponent<SwingCheck2>();
+            // An alternate mesh that stays switched off.
+            Child(go.transform.Find("Model").gameObject, "ZombieAltMesh", Vector3.zero, typeof(MeshRenderer))
+                .GetComponent<MeshRenderer>().enabled = false;
             return go;
         }
 

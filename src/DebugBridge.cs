@@ -294,7 +294,7 @@ namespace EnemyTransform
                         return $"no active button '{want}' ({found.Count})";
                     var go = found[pick];
                     if (go.TryGetComponent<ShopButton>(out var sb))
-                        AccessTools.Method(typeof(ShopButton), "OnPointerClick").Invoke(sb, null);
+                        AccessTools.Method(typeof(ShopButton), "OnPointerClick").Invoke(sb, new object[] { null });
                     go.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
                     return $"clicked {want} ({found.Count} found)";
                 }

@@ -473,7 +473,7 @@ namespace EnemyTransform
             latchPending = true;
         }
 
-        void Refresh()
+        void Refresh(bool flashLight = true)
         {
             if (!screenTex) return;
             EnemyType? selected = WristDevice.Instance ? WristDevice.Instance.Selected : null;
@@ -491,7 +491,7 @@ namespace EnemyTransform
                 HudIconColors.Glow = so ? so.backgroundColor : Color.red;
                 if (isActiveAndEnabled) icon.UpdateIcon();
             }
-            flash = 1f;
+            if (flashLight) flash = 1f;
         }
 
         // Draws the spawnable's icon and the cooldown bar into the 128x128 screen texture.
@@ -547,6 +547,8 @@ namespace EnemyTransform
             Refresh();
             bob = 0f;
             spinT = 1f;
+            // Refresh above drew the selection, so a swap left from a spin cut short is dropped.
+            swapPending = false;
             // When drawn, the fallback arm starts lower and to the side, and Update eases it back
             // to its rest position.
             if (armRoot) armRoot.localPosition = Pose.ArmPos + new Vector3(0.1f, -0.6f, 0f);
@@ -566,8 +568,9 @@ namespace EnemyTransform
             if (cooling || wasCooling)
             {
                 // The screen is redrawn every frame while cooling and on the first frame after
-                // cooling ends, but not while a spin is due to swap the icon.
-                if (!swapPending) Refresh();
+                // cooling ends, but not while a spin is due to swap the icon; these redraws leave
+                // the screen light's flash to fade.
+                if (!swapPending) Refresh(false);
             }
             wasCooling = cooling;
 

@@ -28,6 +28,7 @@ namespace EnemyTransform
         private bool hidden;
         private bool headHidden;
         private readonly List<Renderer> bodyRenderers = new List<Renderer>();
+        private readonly List<Renderer> hiddenRenderers = new List<Renderer>();
         private float pulledIn = -1f;
 
         public Vector3 ViewPosition { get; private set; }
@@ -154,11 +155,12 @@ namespace EnemyTransform
             {
                 foreach (Renderer r in bodyRenderers)
                 {
-                    // Only renderers enabled here are switched off, but every surviving renderer
-                    // is re-enabled afterwards.
+                    // Only renderers enabled here are switched off, and only those are re-enabled
+                    // afterwards.
                     if (r && r.enabled)
                     {
                         r.enabled = false;
+                        hiddenRenderers.Add(r);
                         hidden = true;
                     }
                 }
@@ -174,11 +176,12 @@ namespace EnemyTransform
             }
             if (hidden)
             {
-                foreach (Renderer r in bodyRenderers)
+                foreach (Renderer r in hiddenRenderers)
                 {
                     if (r)
                         r.enabled = true;
                 }
+                hiddenRenderers.Clear();
                 hidden = false;
             }
         }

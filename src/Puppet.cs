@@ -146,8 +146,9 @@ namespace EnemyTransform
             IgnoreV1();
             // Keep the puppet off the enemy tracker.
             MonoSingleton<EnemyTracker>.Instance?.RemoveEnemy(Eid);
-            // Health at Start becomes the full-health reference.
-            MaxHealth = Eid.health;
+            // Health at Start becomes the full-health reference, unless damage before Start took it
+            // already.
+            if (MaxHealth <= 0) MaxHealth = Eid.health;
         }
 
         public void Damage(float amount, Vector3 hitFrom)
@@ -171,10 +172,11 @@ namespace EnemyTransform
         public void ReleaseCorpse()
         {
             // Removing the component hands the body over as a normal ragdoll: colliders come back
-            // on and physics resumes.
+            // on and physics resumes, with the gravity that Init turned off.
             foreach (var c in disabledColliders)
                 if (c) c.enabled = true;
             if (Rb) Rb.isKinematic = false;
+            if (Rb && !KeepsPhysics) Rb.useGravity = true;
             Destroy(this);
         }
 

@@ -29,6 +29,7 @@ namespace EnemyTransform.Tests
             Assert.Contains("Transformation ended: FORM DESTROYED", Game.LogSince(mark));
             Assert.True(eid && eid.dead);
             Assert.True(eid.GetComponent<Collider>().enabled);
+            Assert.True(eid.GetComponent<Rigidbody>().useGravity);
             Assert.Equal(100, V1.hp);
         }
 

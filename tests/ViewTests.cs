@@ -61,6 +61,9 @@ namespace EnemyTransform.Tests
             Assert.Equal(before, Cam.position);
             Assert.Equal(hudBefore, hud.transform.position);
             Assert.Null(FirstPersonArms.Current);
+            // The body is hidden for the pass only, and the alternate mesh that was off stays off.
+            Assert.True(Puppet.GetComponentInChildren<SkinnedMeshRenderer>().enabled);
+            Assert.False(Puppet.GetComponentInChildren<MeshRenderer>(true).enabled);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
@@ -379,7 +380,7 @@ public class ShopButton : MonoBehaviour
     public GameObject[] toDeactivate = new GameObject[0];
     public bool deactivated;
 
-    public void OnPointerClick()
+    public void OnPointerClick(PointerEventData eventData)
     {
         if (deactivated) return;
         foreach (GameObject g in toDeactivate) if (g) g.SetActive(false);

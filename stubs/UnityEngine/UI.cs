@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's UI (Canvas, CanvasScaler, Image, Text, Button, layout groups),
-// its UnityEvent, and TextMesh Pro's text components. They hold their data and draw nothing;
-// a Button's onClick calls its listeners.
+// the pointer event's data, its UnityEvent, and TextMesh Pro's text components. They hold their
+// data and draw nothing; a Button's onClick calls its listeners.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -33,6 +33,14 @@ namespace UnityEngine.Events
         {
             foreach (UnityAction call in (listeners ?? new List<UnityAction>()).ToArray()) call();
         }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    /// <summary>What a pointer event hands to its handler; a click's handler takes one.</summary>
+    public class PointerEventData
+    {
     }
 }
 
