@@ -176,7 +176,7 @@ namespace EnemyTransform
             health.text = Mathf.CeilToInt(Mathf.Max(0, t.Health)).ToString();
             // The footer is rebuilt each frame so changed keybinds and the current view mode show
             // at once.
-            footer.text = "<color=#FF4343>" + Plugin.TransformKey.Value + "</color>  RETURN     <color=#FF4343>"
+            footer.text = "<color=#FF4343>" + Plugin.TurnBackKey.Value + "</color>  RETURN     <color=#FF4343>"
                         + Plugin.ViewKey.Value + "</color>  " + (FormCamera.ThirdPerson ? "FIRST PERSON" : "THIRD PERSON");
         }
 

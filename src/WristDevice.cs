@@ -46,7 +46,7 @@ namespace EnemyTransform
             if (kb[Plugin.SlotKey.Value].wasPressedThisFrame)
                 PressSlotKey();
             // This key can only end a form; starting one goes through Toggle.
-            if (kb[Plugin.TransformKey.Value].wasPressedThisFrame && Transformation.Instance.Active)
+            if (kb[Plugin.TurnBackKey.Value].wasPressedThisFrame && Transformation.Instance.Active)
                 Transformation.Instance.End("MANUAL");
         }
 

@@ -19,7 +19,7 @@ namespace EnemyTransform
         internal static ManualLogSource Log;
         internal static ConfigEntry<float> DropChance;
         internal static ConfigEntry<float> Cooldown;
-        internal static ConfigEntry<Key> TransformKey;
+        internal static ConfigEntry<Key> TurnBackKey;
         internal static ConfigEntry<Key> SlotKey;
         internal static ConfigEntry<Key> ViewKey;
         internal static ConfigEntry<bool> ThirdPersonDefault;
@@ -34,8 +34,7 @@ namespace EnemyTransform
                 "Chance (0-1) that a killed enemy drops its Enemy Card.");
             Cooldown = Config.Bind("Transformation", "Cooldown", 10f,
                 "Cooldown after a transformation ends, in seconds.");
-            // The key is stored under TurnBackKey; the field name differs from the config key.
-            TransformKey = Config.Bind("Controls", "TurnBackKey", Key.T,
+            TurnBackKey = Config.Bind("Controls", "TurnBackKey", Key.T,
                 "Turn back into V1 while transformed.");
             ViewKey = Config.Bind("Controls", "CameraViewKey", Key.F7,
                 "Switch between first-person and third-person view while transformed.");
