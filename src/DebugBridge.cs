@@ -155,41 +155,40 @@ namespace EnemyTransform
                     return "ok";
                 case "form":
                     // Full live state, for puppet debugging.
-                    var form = Transformation.Instance;
-                    if (!form.Active) return "not transformed";
-                    // Takes whichever Puppet Unity finds first; if there is none, target is null
+                    var transformation = Transformation.Instance;
+                    if (!transformation.Active) return "not transformed";
+                    // Takes whichever Puppet Unity finds first; if there is none, puppet is null
                     // and the format arguments below throw, which comes back as an ERROR line.
-                    var target = UnityEngine.Object.FindObjectOfType<Puppet>();
-                    if (target) target.GetComponent<MinosPrime>();
+                    var puppet = UnityEngine.Object.FindObjectOfType<Puppet>();
                     // GetCurrentAnimatorClipInfo is only asked of an active, enabled animator;
                     // otherwise the clip shows as none.
-                    var target_anim = target && target.Anim && target.Anim.isActiveAndEnabled ? target.Anim : null;
-                    var anim_clip = target_anim ? target_anim.GetCurrentAnimatorClipInfo(0) : Array.Empty<AnimatorClipInfo>();
+                    var puppetAnim = puppet && puppet.Anim && puppet.Anim.isActiveAndEnabled ? puppet.Anim : null;
+                    var animClip = puppetAnim ? puppetAnim.GetCurrentAnimatorClipInfo(0) : Array.Empty<AnimatorClipInfo>();
                     return string.Format(
                         "pos={0} leads={1} busy={2} grounded={3} " +
                         "rbKin={4} vel={5} clip={6} " +
                         "target={7} hp={8:0.##}/{9:0.##} v1={10} " +
                         "head={11} view={12} " +
                         "cam={13} third={14} v1kin={15} ignored={16} chest={17}",
-                        target.transform.position,
-                        form.Form.PuppetLeads(target),
-                        form.Form.Busy(target),
-                        form.Form.Grounded(target, default),
-                        target.Rb ? target.Rb.isKinematic : true,
-                        target.Rb ? target.Rb.velocity : Vector3.zero,
-                        anim_clip.Length > 0 ? anim_clip[0].clip.name : "none",
-                        target.TargetEnemy ? target.TargetEnemy.enemyType.ToString() : "aim",
-                        form.Health, form.MaxHealth,
+                        puppet.transform.position,
+                        transformation.Form.PuppetLeads(puppet),
+                        transformation.Form.Busy(puppet),
+                        transformation.Form.Grounded(puppet, default),
+                        puppet.Rb ? puppet.Rb.isKinematic : true,
+                        puppet.Rb ? puppet.Rb.velocity : Vector3.zero,
+                        animClip.Length > 0 ? animClip[0].clip.name : "none",
+                        puppet.TargetEnemy ? puppet.TargetEnemy.enemyType.ToString() : "aim",
+                        transformation.Health, transformation.MaxHealth,
                         NewMovement.Instance.transform.position,
-                        target.Eid.weakPoint ? target.Eid.weakPoint.name + "@" + target.Eid.weakPoint.transform.position : "none",
+                        puppet.Eid.weakPoint ? puppet.Eid.weakPoint.name + "@" + puppet.Eid.weakPoint.transform.position : "none",
                         FindObjectOfType<FormCamera>() ? FindObjectOfType<FormCamera>().ViewPosition : Vector3.zero,
                         CameraController.Instance.cam.transform.position,
                         FormCamera.ThirdPerson,
                         NewMovement.Instance.rb.isKinematic,
-                        target.GetComponent<Collider>()
-                            ? Physics.GetIgnoreCollision(target.GetComponent<Collider>(), NewMovement.Instance.playerCollider)
+                        puppet.GetComponent<Collider>()
+                            ? Physics.GetIgnoreCollision(puppet.GetComponent<Collider>(), NewMovement.Instance.playerCollider)
                             : true,
-                        target.Mach && target.Mach.chest ? target.Mach.chest.transform.position : Vector3.zero);
+                        puppet.Mach && puppet.Mach.chest ? puppet.Mach.chest.transform.position : Vector3.zero);
                 case "fire2":
                     fire2 = true;
                     return "ok";
@@ -255,10 +254,10 @@ namespace EnemyTransform
                     // Straight to the shop for testing.
                     var zone = UnityEngine.Object.FindObjectOfType<ShopZone>();
                     if (!zone) return "no shop";
-                    var zone_col = zone.GetComponent<BoxCollider>();
+                    var zoneCol = zone.GetComponent<BoxCollider>();
                     // Uses the trigger box centre when there is one, since the transform position
                     // may sit elsewhere in the zone.
-                    var centre = zone_col ? zone_col.bounds.center : zone.transform.position;
+                    var centre = zoneCol ? zoneCol.bounds.center : zone.transform.position;
                     var canvas = zone.GetComponentInChildren<Canvas>(true);
                     var aim = canvas ? canvas.transform.position : zone.transform.position + zone.transform.forward;
                     // Drop onto the floor below the zone's centre when there is one,

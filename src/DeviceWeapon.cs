@@ -22,7 +22,7 @@ namespace EnemyTransform
 
         RenderTexture screenTex;
         Light screenLight;
-        Transform armRoot, armMesh, body, face;
+        Transform armRoot, armMesh, body, bezel;
         AudioSource audioSource;
         float flash, bob, denyTime;
         bool wasCooling;
@@ -99,21 +99,21 @@ namespace EnemyTransform
             body.SetParent(armRoot, false);
             AddModel(body, "device_body.obj", bodyMat, screenMat);
 
-            Transform crown = new GameObject("Face").transform;
-            crown.SetParent(body, false);
-            crown.localPosition = new Vector3(0f, CaseTop, 0f);
-            face = new GameObject("Bezel").transform;
-            face.SetParent(crown, false);
+            Transform face = new GameObject("Face").transform;
+            face.SetParent(body, false);
+            face.localPosition = new Vector3(0f, CaseTop, 0f);
+            bezel = new GameObject("Bezel").transform;
+            bezel.SetParent(face, false);
             Mesh combined = ObjModel.Load(ObjModel.AssetPath("device_face.obj"), out List<string> mtls);
             for (int i = 0; i < mtls.Count; i++)
             {
                 bool isScreen = mtls[i] == "Screen";
-                AddPart(isScreen ? crown : face, isScreen ? "Screen" : "BezelRing",
+                AddPart(isScreen ? face : bezel, isScreen ? "Screen" : "BezelRing",
                     ObjModel.ExtractSubmesh(combined, i), isScreen ? screenMat : bodyMat);
             }
 
             GameObject l = new GameObject("ScreenLight");
-            l.transform.SetParent(crown, false);
+            l.transform.SetParent(face, false);
             l.transform.localPosition = new Vector3(0f, 0.6f, 0f);
             screenLight = l.AddComponent<Light>();
             screenLight.type = LightType.Point;
@@ -412,7 +412,7 @@ namespace EnemyTransform
             float outer = radii.Count > 0 ? radii[Mathf.Min(radii.Count - 1, (int)(radii.Count * 0.95f))] * 1.06f : wristR * CaseTop;
             outer = Mathf.Clamp(outer, wristR, wristR * 1.8f);
 
-            Vector3 arm = a + axis * center + an; // cuff axis point, in the baked renderer's space
+            Vector3 cuff = a + axis * center + an; // cuff axis point, in the baked renderer's space
             // Ratio of the Feedbacker renderer's world scale to this device's, used to carry
             // baked-mesh units into device units. The 1e-6 floor prevents division by zero on a
             // zero scale.
@@ -441,7 +441,7 @@ namespace EnemyTransform
             viewGo.transform.localRotation = restRot;
             // Rotating and scaling the cuff point the same way as the mesh, then negating it,
             // places the cuff centre exactly at the ArmRoll origin.
-            viewGo.transform.localPosition = -(restRot * arm) * scale;
+            viewGo.transform.localPosition = -(restRot * cuff) * scale;
             viewGo.AddComponent<MeshFilter>().sharedMesh = baked;
             MeshRenderer viewMr = viewGo.AddComponent<MeshRenderer>();
             viewMr.sharedMaterials = fcSmr.sharedMaterials;
@@ -616,9 +616,9 @@ namespace EnemyTransform
                     Sfx.PlayGame(audioSource, "CSFX-2_Mechanics_45");
                 }
             }
-            // Ease-out cubic: the face spins fast at first and settles at a full 360 degrees.
+            // Ease-out cubic: the bezel spins fast at first and settles at a full 360 degrees.
             float e = 1f - Mathf.Pow(1f - spinT, 3f);
-            face.localRotation = Quaternion.Euler(0f, spinDir * 360f * e, 0f);
+            bezel.localRotation = Quaternion.Euler(0f, spinDir * 360f * e, 0f);
 
             flash = Mathf.MoveTowards(flash, 0f, Time.deltaTime * 4f);
             screenLight.intensity = 1.5f + flash * 3f;

@@ -35,7 +35,7 @@ namespace EnemyTransform
 
         private static int Mask
         {
-            get { return (int)LayerMaskDefaults.Get(LMD.Environment); }
+            get { return LayerMaskDefaults.Get(LMD.Environment); }
         }
 
         public void Init(Puppet p, Forms.Form form)

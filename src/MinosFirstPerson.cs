@@ -90,21 +90,21 @@ namespace EnemyTransform
         {
             var arms = MinosFp.Arms(__instance);
             if (arms == null) return;
-            // An out-of-range limb or a missing array falls back to the right side, because seen
+            // An out-of-range limb or a missing array falls back to the right side, because side
             // defaults to 1.
             Transform tr = __instance.swingLimbs != null && limb >= 0 && limb < __instance.swingLimbs.Length
                 ? __instance.swingLimbs[limb] : null;
             // -1 for a limb whose name contains "Left", otherwise 1.
-            int seen = tr && tr.name.Contains("Left") ? -1 : 1;
+            int side = tr && tr.name.Contains("Left") ? -1 : 1;
             switch (MinosFp.Current)
             {
-                case MinosFp.Mode.Boxing: arms.Punch(seen); break;
+                case MinosFp.Mode.Boxing: arms.Punch(side); break;
                 case MinosFp.Mode.Overhead:
                     // An overhead strike plays on both arms, left and then right.
                     arms.OverheadStrike(-1);
                     arms.OverheadStrike(1);
                     break;
-                default: arms.Swing(seen); break;
+                default: arms.Swing(side); break;
             }
         }
     }
@@ -114,8 +114,7 @@ namespace EnemyTransform
     {
         static void Postfix(MinosPrime __instance)
         {
-            var arms = MinosFp.Arms(__instance);
-            arms?.Uppercut();
+            MinosFp.Arms(__instance)?.Uppercut();
         }
     }
 
@@ -124,8 +123,7 @@ namespace EnemyTransform
     {
         static void Postfix(MinosPrime __instance)
         {
-            var arms = MinosFp.Arms(__instance);
-            arms?.Charge();
+            MinosFp.Arms(__instance)?.Charge();
         }
     }
 
@@ -134,8 +132,7 @@ namespace EnemyTransform
     {
         static void Postfix(MinosPrime __instance)
         {
-            FirstPersonArms arms = MinosFp.Arms(__instance);
-            arms?.Throw();
+            MinosFp.Arms(__instance)?.Throw();
         }
     }
 
@@ -144,8 +141,7 @@ namespace EnemyTransform
     {
         static void Postfix(MinosPrime __instance)
         {
-            var arms = MinosFp.Arms(__instance);
-            arms?.Brace();
+            MinosFp.Arms(__instance)?.Brace();
         }
     }
 
@@ -154,8 +150,7 @@ namespace EnemyTransform
     {
         static void Postfix(MinosPrime __instance)
         {
-            var arms = MinosFp.Arms(__instance);
-            arms?.Brace();
+            MinosFp.Arms(__instance)?.Brace();
         }
     }
 
@@ -164,8 +159,7 @@ namespace EnemyTransform
     {
         static void Postfix(MinosPrime __instance)
         {
-            var arms = MinosFp.Arms(__instance);
-            arms?.SlamWindup();
+            MinosFp.Arms(__instance)?.SlamWindup();
         }
     }
 
@@ -174,8 +168,7 @@ namespace EnemyTransform
     {
         static void Postfix(MinosPrime __instance)
         {
-            var arms = MinosFp.Arms(__instance);
-            arms?.Slam();
+            MinosFp.Arms(__instance)?.Slam();
         }
     }
 
@@ -184,8 +177,7 @@ namespace EnemyTransform
     {
         static void Postfix(MinosPrime __instance)
         {
-            var arms = MinosFp.Arms(__instance);
-            arms?.Hop();
+            MinosFp.Arms(__instance)?.Hop();
         }
     }
 

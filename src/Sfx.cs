@@ -61,22 +61,22 @@ namespace EnemyTransform
             }
             // A train of short ticks, each gap a little longer than the last.
             {
-                float bt = 0f, bt2 = 0.022f;
-                while (bt < 0.39f)
+                float tickTime = 0f, gap = 0.022f;
+                while (tickTime < 0.39f)
                 {
-                    int bs = (int)(bt * rate), blen = (int)(0.012f * rate);
+                    int tickStart = (int)(tickTime * rate), tickLength = (int)(0.012f * rate);
                     float f0 = 2300f + (float)rng.NextDouble() * 400f;
-                    // The bs + i < n bound keeps a late tick inside the buffer.
-                    for (int i = 0; i < blen && bs + i < n; i++)
+                    // The tickStart + i < n bound keeps a late tick inside the buffer.
+                    for (int i = 0; i < tickLength && tickStart + i < n; i++)
                     {
                         float tt = (float)i / rate;
                         float noise = (float)(rng.NextDouble() * 2 - 1);
                         float s = Mathf.Sin(2f * Mathf.PI * f0 * tt) * 0.6f + noise * 0.4f;
-                        data[bs + i] += s * Mathf.Exp(-tt * 520f) * 0.55f;
+                        data[tickStart + i] += s * Mathf.Exp(-tt * 520f) * 0.55f;
                     }
                     // Each gap is 1.17 times the one before: 22 ms, then about 25.7 ms, 30.1 ms,
                     // and so on, until 0.39 s.
-                    bt += bt2; bt2 *= 1.17f;
+                    tickTime += gap; gap *= 1.17f;
                 }
             }
             // A closing 900 Hz ping with a little noise.

@@ -120,12 +120,10 @@ namespace EnemyTransform
                 var btn = Instantiate(buttonTemplate, list);
                 btn.SetActive(true);
                 btn.GetComponentInChildren<ShopButton>().deactivated = false;
-                var image = btn.GetComponentInChildren<Button>();
+                var button = btn.GetComponentInChildren<Button>();
                 // Listeners copied from the template are cleared before this entry's own is added.
-                image.onClick.RemoveAllListeners();
-                // A local copy per iteration, so each button shows its own form.
-                var captured = sp;
-                image.onClick.AddListener(() => Show(captured));
+                button.onClick.RemoveAllListeners();
+                button.onClick.AddListener(() => Show(sp));
             }
             buttonTemplate.SetActive(false);
 
