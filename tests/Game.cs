@@ -13,17 +13,17 @@ using Xunit;
 
 namespace EnemyTransform.Tests
 {
-    /// <summary>
-    /// The game as the tests see it: one game root for the run, the plugin loaded once as BepInEx
-    /// loads it (with the debug bridge on and an unlocks file already there), and a fresh level
-    /// for each test. Everything printed is kept, so a test can read the log.
-    /// </summary>
     /// <summary>A test of the game: no message may have thrown while it ran.</summary>
     public abstract class GameTest : IDisposable
     {
         public void Dispose() => Assert.Empty(Host.Errors);
     }
 
+    /// <summary>
+    /// The game as the tests see it: one game root for the run, the plugin loaded once as BepInEx
+    /// loads it (with the debug bridge on and an unlocks file already there), and a fresh level
+    /// for each test. Everything printed is kept, so a test can read the log.
+    /// </summary>
     internal static class Game
     {
         private static readonly StringBuilder output = new StringBuilder();
@@ -86,7 +86,6 @@ namespace EnemyTransform.Tests
 
         private sealed class Capture : TextWriter
         {
-
             public override Encoding Encoding => Encoding.UTF8;
 
             public override void Write(char value)
